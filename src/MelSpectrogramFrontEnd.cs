@@ -24,6 +24,21 @@ public sealed partial class MelSpectrogramFrontEnd : SpectralFrontEnd
             DescribeSpec);
     }
 
+    /// <summary>Creates a front-end that emits a mel spectrogram.</summary>
+    /// <param name="sampleRate">Input audio sample rate in hertz.</param>
+    /// <param name="nFft">FFT window length in samples.</param>
+    /// <param name="hop">Hop between successive frames in samples.</param>
+    /// <param name="nMels">Number of mel bands in the output.</param>
+    /// <param name="logMel">Whether to output <c>log(mel + eps)</c> (true) or linear mel power (false).</param>
+    public MelSpectrogramFrontEnd(int sampleRate, int nFft, int hop, int nMels, bool logMel)
+        : base(new MelSpectrogram(sampleRate, nFft, hop, nMels, logMel: logMel), nFft, hop, nMels)
+    {
+        // Both are stored only so that DescribeSpec can write them out; the MelSpectrogram
+        // transform validates and applies them.
+        this.SampleRate = sampleRate;
+        this.LogMel = logMel;
+    }
+
     /// <summary>Input audio sample rate in hertz.</summary>
     public int SampleRate { get; }
 

@@ -154,6 +154,6 @@ public sealed class ScaleDiscriminator : Module
         // negative.
         var score = post.Forward(current);
 
-        return new DiscriminatorOutput(score, activations);
+        return new DiscriminatorOutput([score], [activations]);
     }
 }

@@ -32,6 +32,17 @@ public sealed partial class StftFrontEnd : SpectralFrontEnd
             DescribeSpec);
     }
 
+    /// <summary>Creates a front-end that emits a magnitude or power spectrogram of <c>nFft / 2 + 1</c> bins.</summary>
+    /// <param name="nFft">FFT size, also the window length.</param>
+    /// <param name="hop">Hop between successive frames, in samples.</param>
+    /// <param name="power">Exponent applied after the magnitude: <c>1</c> for magnitude, <c>2</c> for power.</param>
+    public StftFrontEnd(int nFft, int hop, double power = 2)
+        : base(new Spectrogram(nFft, hop, nFft, power), nFft, hop, (nFft / 2) + 1)
+    {
+        // Stored so that DescribeSpec can write it out; the Spectrogram transform applies it.
+        this.Power = power;
+    }
+
     /// <summary>Gets the number of frequency bins per frame — the spectrogram's feature-band count.</summary>
     public int FrequencyBins => FeatureBands;
 
