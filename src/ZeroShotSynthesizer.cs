@@ -171,9 +171,8 @@ public sealed class ZeroShotSynthesizer : IDisposable
         var speakerEmbedding = speaker.Forward(referenceFeatures);
 
         var generated = GenerateCodes(speakerEmbedding, text, frames, strategy, startToken);
-        // The codes are produced as [N, Q, T]; this transpose swaps the first two axes before they
-        // are handed to the codec.
-        return codec.Decode(generated.Transpose(0, 1));
+        // The codes are produced as [N, Q, T]; the codec decodes [N, T, Q], so the last two axes swap.
+        return codec.Decode(generated.Transpose(1, 2));
     }
 
     /// <summary>Stage 1 + 2: the code stream, <c>[N, NumQuantizers, frames]</c>.</summary>
