@@ -123,9 +123,9 @@ public sealed class SincConv : Module
             // The ideal low-pass at tap t is sin(2πft/sr)·sr/(πt); at t = 0 this factor is set to
             // 0 and the limit value comes in through centerGain.
             invDenominator[i] = t == 0 ? 0 : sampleRate / (Math.PI * t);
-            // A Hamming window spanning the whole kernel. With kernelSize 1 this divides by zero,
-            // and the result is NaN at tap 0.
-            window[i] = 0.54 - 0.46 * Math.Cos(2 * Math.PI * i / (kernelSize - 1));
+            // A Hamming window spanning the whole kernel. A single tap has no span to taper, so it
+            // keeps a weight of 1 rather than dividing zero by zero.
+            window[i] = kernelSize == 1 ? 1 : 0.54 - 0.46 * Math.Cos(2 * Math.PI * i / (kernelSize - 1));
             // At t = 0 the band-pass limit is 2(high − low), so multiplying band by this 2 fills
             // the centre tap that invDenominator left at 0.
             centerGain[i] = t == 0 ? 2 : 0;

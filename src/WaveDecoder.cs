@@ -79,15 +79,25 @@ public static class WaveDecoder
                     break;
                 default:
                     // Unknown or uninteresting (LIST, fact, …): seek past it rather than
-                    // reading it, so a multi-megabyte INFO chunk costs one syscall.
-                    reader.BaseStream.Seek(size, SeekOrigin.Current);
+                    // reading it, so a multi-megabyte INFO chunk costs one syscall. A stream
+                    // that cannot seek has the chunk read and dropped instead.
+                    if (reader.BaseStream.CanSeek)
+                    {
+                        reader.BaseStream.Seek(size, SeekOrigin.Current);
+                    }
+                    else
+                    {
+                        ReadChunkBody(reader, size);
+                    }
+
                     break;
             }
 
-            // RIFF chunks are padded to an even byte boundary.
+            // RIFF chunks are padded to an even byte boundary. Reading the pad byte works on
+            // streams that cannot seek, and at the end of the stream it reads nothing.
             if ((size & 1) == 1)
             {
-                reader.BaseStream.Seek(1, SeekOrigin.Current);
+                reader.ReadBytes(1);
             }
         }
 

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Text;
 using Axiom.Audio;
 
@@ -68,7 +69,8 @@ public class WaveDecoderTests
         byte[] pcm = [.. BitConverter.GetBytes((short)16384), .. BitConverter.GetBytes((short)-16384), .. BitConverter.GetBytes((short)0), .. BitConverter.GetBytes((short)8192)];
         byte[] guid = [1, 0, .. new byte[14]];
         string path = Path.GetTempFileName();
-        File.WriteAllBytes(path, Wave(0, 2, 44100, 16, pcm, extensible: guid, listFirst: true));
+        byte[] wave = Wave(0, 2, 44100, 16, pcm, extensible: guid, listFirst: true);
+        File.WriteAllBytes(path, wave);
 
         AudioClip clip = WaveDecoder.Decode(path);
 
@@ -76,6 +78,17 @@ public class WaveDecoderTests
         Assert.Equal(2, clip.FrameCount);
         Assert.Equal(new[] { 0.5f, -0.5f, 0f, 0.25f }, clip.Samples);
         File.Delete(path);
+
+        // A decompressing stream cannot seek, so the LIST chunk and its pad byte must be read past.
+        using var packed = new MemoryStream();
+        using (var gzip = new GZipStream(packed, CompressionMode.Compress, leaveOpen: true))
+        {
+            gzip.Write(wave);
+        }
+
+        packed.Position = 0;
+        using var unseekable = new GZipStream(packed, CompressionMode.Decompress);
+        Assert.Equal(clip.Samples, WaveDecoder.Decode(unseekable).Samples);
     }
 
     [Fact]
