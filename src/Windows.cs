@@ -12,7 +12,7 @@ public enum WindowKind
     /// The periodic Hann window: <c>0.5 − 0.5·cos(2πn/N)</c>. The <b>periodic</b> definition
     /// (divide by <c>N</c>, not <c>N − 1</c>) is the one that tiles exactly under the
     /// overlap-add a constant-overlap-add STFT uses, so it is the right default for
-    /// <see cref="StftAnalysis"/>.
+    /// <see cref="Spectrogram"/>.
     /// </summary>
     Hann,
 
@@ -64,6 +64,6 @@ public static class Windows
             values[i] = alpha - (beta * Math.Cos((2.0 * Math.PI * i) / length));
         }
 
-        return Axiom.Core.Tensor.FromArray((ReadOnlySpan<double>)values, [length], dtype, device);
+        return Axiom.Core.Tensor.FromArray(values, [length], dtype, device);
     }
 }
