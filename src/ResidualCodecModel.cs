@@ -141,7 +141,7 @@ public sealed class ResidualCodecModel : Module
         }
         // Builds an [N, AcousticLength] index tensor filled with stage so every frame gets the
         // same stage embedding.
-        var stageIndex = coarseCodes.Select(1L, 0L).FullLike((Scalar)stage);
+        var stageIndex = coarseCodes.Select(1L, 0L).FullLike(stage);
         // Non-null because stage is at least zero, so the loop runs at least once.
         return memory!.Add(stageEmbedding.Forward(stageIndex));
     }

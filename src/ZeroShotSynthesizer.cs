@@ -182,10 +182,9 @@ public sealed class ZeroShotSynthesizer : IDisposable
 
         // Stage 1: the autoregressive codebook decodes time-major through its decode state,
         // so it yields a [N, frames] prefix...
-        var startShape = new long[] { batch };
         // Every row starts from the same token, and it is created on the embedding's device so
         // generation does not mix devices.
-        var startTokens = Tensor.Full(startShape, (Scalar)startToken, Dtype.Int64, speakerEmbedding.Device);
+        var startTokens = Tensor.Full([batch], startToken, Dtype.Int64, speakerEmbedding.Device);
         var state = autoregressive.StartDecode(speakerEmbedding, text);
 
         var coarse = Decode.Generate(
